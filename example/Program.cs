@@ -1,5 +1,5 @@
-// The start: does the host's part (load the plug-in and a world of the prefabs named, place and connect a stone
-// portal, close the world) and prints what the plug-in did.
+// The start, doing the host's part: loads the plug-in and a world of the prefabs named, places and connects a
+// stone portal, closes the world, and prints what the plug-in did.
 using System;
 using System.Linq;
 using AltStonePortal;

@@ -1,4 +1,4 @@
-// The plug-in's jobs, loaded once and joined as the example does it: build a world, place a portal, connect it.
+// The plug-in's jobs, loaded once and joined as the example does it.
 using System;
 using System.IO;
 using System.Linq;
@@ -47,6 +47,9 @@ public class AltStonePortalTests
 
         Object.Destroy(scene.gameObject);
         Assert.Equal("", Recipe(new GameObject("portal_stone").AddComponent<Piece>()));
+
+        Assert.Contains("Unknown item prefab: Wishbone", Logged(() => scene = Host.LoadWorld("Stone", "GreydwarfEye", "piece_stonecutter")));
+        Assert.Empty(scene.GetPrefab("portal_stone").GetComponent<Piece>().m_resources);
     }
 
     [Fact]
