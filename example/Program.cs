@@ -54,7 +54,7 @@ public static class Host
     }
 
     // An inactive prefab: its components wake in its copies.
-    public static GameObject Prefab(string name)
+    private static GameObject Prefab(string name)
     {
         GameObject prefab = new GameObject(name);
         prefab.SetActive(false);
@@ -91,7 +91,7 @@ public static class Host
         Particles(owner, Glow);
     }
 
-    public static GameObject Child(GameObject parent, string name)
+    private static GameObject Child(GameObject parent, string name)
     {
         GameObject child = new GameObject(name);
         child.transform.SetParent(parent.transform);
@@ -99,12 +99,11 @@ public static class Host
     }
 
     // A particle system with this start colour and one live particle of the glow colour.
-    public static ParticleSystem Particles(GameObject owner, ParticleSystem.MinMaxGradient startColor)
+    private static void Particles(GameObject owner, ParticleSystem.MinMaxGradient startColor)
     {
         ParticleSystem particles = owner.AddComponent<ParticleSystem>();
         ParticleSystem.MainModule main = particles.main;
         main.startColor = startColor;
         particles.SetParticles(new[] { new ParticleSystem.Particle { startColor = Glow } }, 1);
-        return particles;
     }
 }
