@@ -80,7 +80,7 @@ public static class Host
         Effects(Child(portal, "_target_found_red"));
         GameObject connected = Prefab("fx_portal_stone_connected");
         Effects(connected);
-        Particles(Child(connected, "Black_suck"), Glow);
+        Particles(Child(connected, "Black_suck"));
         world.m_connected.m_effectPrefabs = new[] { connected };
         return portal;
     }
@@ -88,7 +88,7 @@ public static class Host
     private static void Effects(GameObject owner)
     {
         owner.AddComponent<Light>().color = Glow;
-        Particles(owner, Glow);
+        Particles(owner);
     }
 
     private static GameObject Child(GameObject parent, string name)
@@ -98,12 +98,12 @@ public static class Host
         return child;
     }
 
-    // A particle system with this start colour and one live particle of the glow colour.
-    private static void Particles(GameObject owner, ParticleSystem.MinMaxGradient startColor)
+    // A particle system whose start colour and one live particle have the glow colour.
+    private static void Particles(GameObject owner)
     {
         ParticleSystem particles = owner.AddComponent<ParticleSystem>();
         ParticleSystem.MainModule main = particles.main;
-        main.startColor = startColor;
+        main.startColor = Glow;
         particles.SetParticles(new[] { new ParticleSystem.Particle { startColor = Glow } }, 1);
     }
 }
